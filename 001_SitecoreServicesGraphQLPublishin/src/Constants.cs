@@ -1,0 +1,8 @@
+namespace Sitecore.Services.GraphQL.Publishing
+{
+    internal static class Constants
+    {
+        public const string PreviewHeaderName = "PreviewParameters";
+        public const string PreviewDateParameterName = "previewDate";
+    }
+}
