@@ -18,12 +18,10 @@ namespace Sitecore.Services.GraphQL.Serialization.Mutations
 	using Sitecore.Diagnostics;
 	using Sitecore.DevEx.Logging;
 	using Sitecore.DevEx.Serialization.Logging;
-	using Sitecore.DevEx.Serialization.Services;
 	using Sitecore.Jobs;
 	using Sitecore.Services.GraphQL.Schemas;
 	using Sitecore.Services.GraphQL.Serialization.GraphTypes;
 	using Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommands;
-	using Sitecore.Services.GraphQL.Serialization.Services;
 
 	using ContentSearchManager = Sitecore.ContentSearch.ContentSearchManager;
 	using Factory = Sitecore.Configuration.Factory;

@@ -26,7 +26,7 @@ namespace Sitecore.Services.GraphQL.Serialization.Queries
     {
         public SerializationQuery() : base("serialize", "Access to item serialization tasks")
         {
-            Arguments = new QueryArguments(new[]
+            Arguments = new QueryArguments(new QueryArgument[]
             {
                 new QueryArgument<NonNullGraphType<StringGraphType>>
                 {

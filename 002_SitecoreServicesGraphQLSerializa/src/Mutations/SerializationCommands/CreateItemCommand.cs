@@ -21,7 +21,6 @@ namespace Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommand
 	using Sitecore.DevEx.Serialization.Models;
 	using Sitecore.Services.GraphQL.Serialization.GraphTypes;
 	using Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommands.UpdateItemCommands;
-	using Sitecore.StringExtensions;
 
 	using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 

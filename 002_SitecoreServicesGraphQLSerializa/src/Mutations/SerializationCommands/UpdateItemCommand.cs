@@ -1,4 +1,5 @@
 using Newtonsoft.Json.Linq;
+using Sitecore.DevEx;
 using Sitecore.DevEx.Logging;
 using Sitecore.DevEx.Serialization.Execution;
 using Sitecore.DevEx.Serialization.Logging;

@@ -3,7 +3,6 @@ using Sitecore.Data;
 using Sitecore.Data.Fields;
 using Sitecore.Data.Items;
 using Sitecore.Data.Templates;
-using Sitecore.Data.Version;
 using Sitecore.DevEx;
 using Sitecore.DevEx.Logging;
 using Sitecore.Diagnostics;
