@@ -69,7 +69,7 @@ namespace Sitecore.Services.GraphQL.Serialization.GraphTypes
                                     case HistoryAction.ItemDraggedToRecycleBin:
                                     case HistoryAction.ItemDraggedToExternalRecycleBin:
                                     case HistoryAction.ItemDeleted:
-                                        move = move ?? ResolveEntry(database.Name, entry, HistoryActions.Remove);
+                                        remove = remove ?? ResolveEntry(database.Name, entry, HistoryActions.Remove);
                                         continue;
                                     case HistoryAction.ItemRenamed:
                                         rename = rename ?? ResolveEntry(database.Name, entry, HistoryActions.Rename);
@@ -78,7 +78,7 @@ namespace Sitecore.Services.GraphQL.Serialization.GraphTypes
                                         create = create ?? ResolveEntry(database.Name, entry, HistoryActions.ItemCreation);
                                         continue;
                                     case HistoryAction.ItemMoved:
-                                        remove = remove ?? ResolveEntry(database.Name, entry, HistoryActions.Move);
+                                        move = move ?? ResolveEntry(database.Name, entry, HistoryActions.Move);
                                         break;
 
                                 }

@@ -27,10 +27,10 @@ namespace Sitecore
 
     public static class TemplateIDs
     {
-        public static readonly ID Template = StarterContent.Id("template");
-        public static readonly ID TemplateSection = StarterContent.Id("template section");
-        public static readonly ID TemplateField = StarterContent.Id("template field");
-        public static readonly ID StandardTemplate = StarterContent.Id("standard template");
+        public static readonly ID Template = StarterContent.Id("Template");
+        public static readonly ID TemplateSection = StarterContent.Id("Template section");
+        public static readonly ID TemplateField = StarterContent.Id("Template field");
+        public static readonly ID StandardTemplate = StarterContent.Id("Standard template");
     }
 
     public static class MainUtil

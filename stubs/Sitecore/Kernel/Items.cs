@@ -14,6 +14,7 @@ namespace Sitecore.Data.Items
     public class Item
     {
         private readonly Dictionary<ID, string> _pending = new Dictionary<ID, string>();
+        private readonly ItemRecord _record;
         private string _pendingName;
 
         internal Item(Database database, ID id, Language language, Language contentLanguage, int version)
@@ -24,6 +25,7 @@ namespace Sitecore.Data.Items
             ContentLanguage = contentLanguage;
             Version = Version.Parse(version);
             Editing = new ItemEditing(this);
+            _record = database.Record(id);
         }
 
         public ID ID { get; }
@@ -38,7 +40,8 @@ namespace Sitecore.Data.Items
 
         public bool IsFallback => ContentLanguage != Language;
 
-        internal ItemRecord Record => Database.Record(ID) ?? throw new InvalidOperationException($"Item {ID} no longer exists in {Database.Name}.");
+        /// <summary>The stored record; an item that has left the tree keeps the state it was made with.</summary>
+        internal ItemRecord Record => Database.Record(ID) ?? _record;
 
         public string Name
         {
@@ -133,11 +136,6 @@ namespace Sitecore.Data.Items
         internal void Save()
         {
             var record = Record;
-            if (Version.Number > 0)
-            {
-                CreateVersion();
-            }
-
             foreach (var change in _pending)
             {
                 var field = TemplateDefinition?.GetField(change.Key);
