@@ -24,7 +24,8 @@ namespace Tests
         protected JObject Serialize(string path, string database = "master") =>
             (JObject)Data("query($p: String!, $db: String) { serialize(path: $p, database: $db) { data } }", new { p = path, db = database })["serialize"][0]["data"];
 
-        protected string FieldId(string name) => (string)Serialize(HomePath).Descendants().OfType<JObject>().First(f => (string)f["nameHint"] == name)["fieldId"];
+        protected string FieldId(string name) => (string)Data("{ serialize(path: \"/sitecore/templates\", scope: Descendants) { id path } }")["serialize"]
+            .First(i => ((string)i["path"]).EndsWith("/" + name))["id"];
 
         protected JObject Commands(string level, params object[] commands) => Run(CommandsMutation, new { c = commands, level });
 
