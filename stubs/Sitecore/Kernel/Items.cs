@@ -36,6 +36,9 @@ namespace Sitecore.Data.Items
 
         internal Language ContentLanguage { get; }
 
+        /// <summary>Set on an item made for a version number that did not exist yet: saving it creates that version.</summary>
+        internal bool IsNewVersion { get; set; }
+
         public Version Version { get; }
 
         public bool IsFallback => ContentLanguage != Language;
@@ -136,6 +139,11 @@ namespace Sitecore.Data.Items
         internal void Save()
         {
             var record = Record;
+            if (IsNewVersion)
+            {
+                CreateVersion();
+            }
+
             foreach (var change in _pending)
             {
                 var field = TemplateDefinition?.GetField(change.Key);
@@ -245,7 +253,10 @@ namespace Sitecore.Data.Items
 
         public int Count => _item.Record.VersionsOf(_item.ContentLanguage).Count;
 
-        public Item this[Version version] => new Item(_item.Database, _item.ID, _item.Language, _item.ContentLanguage, version.Number);
+        public Item this[Version version] => new Item(_item.Database, _item.ID, _item.Language, _item.ContentLanguage, version.Number)
+        {
+            IsNewVersion = !_item.Record.VersionsOf(_item.ContentLanguage).ContainsKey(version.Number)
+        };
 
         public Version[] GetVersionNumbers() => _item.Record.VersionsOf(_item.ContentLanguage).Keys.Select(Version.Parse).ToArray();
 

@@ -173,11 +173,11 @@ namespace Sitecore.Publishing
 
     public class PublishStatus
     {
-        public JobState State { get; internal set; }
+        public JobState State { get; set; }
 
-        public bool Failed { get; internal set; }
+        public bool Failed { get; set; }
 
-        public long Processed { get; internal set; }
+        public long Processed { get; set; }
     }
 }
 
