@@ -366,7 +366,7 @@ namespace Sitecore.Data.Engines
             }
 
             var standardValues = _database.ChildRecords(id).FirstOrDefault(r => r.Name == StarterContent.StandardValuesName);
-            return _cache[id] = new Template(id, record.Name, fields, standardValues?.ID);
+            return _cache[id] = new Template(id, fields, standardValues?.ID);
         }
 
         public void Reset() => _cache.Clear();

@@ -12,6 +12,7 @@ using Sitecore.ContentSearch;
 using Sitecore.Data;
 using Sitecore.Data.Engines;
 using Sitecore.Data.Items;
+using Sitecore.Data.Managers;
 using Sitecore.Diagnostics;
 using Sitecore.Globalization;
 using Sitecore.Jobs;
@@ -73,11 +74,9 @@ namespace Sitecore.Abstractions
             Start(item.Database, item.ID, targets, languages, deep);
 
         public override Handle PublishSmart(Database source, Database[] targets, Language[] languages) =>
-            Start(source, source.GetRootItem(LanguageManagerDefault).ID, targets, languages, true);
+            Start(source, source.GetRootItem(LanguageManager.DefaultLanguage).ID, targets, languages, true);
 
         public override PublishStatus GetStatus(Handle handle) => handle != null && _jobs.TryGetValue(handle, out var status) ? status : null;
-
-        private static Language LanguageManagerDefault => Sitecore.Data.Managers.LanguageManager.DefaultLanguage;
 
         private Handle Start(Database source, ID root, Database[] targets, Language[] languages, bool deep)
         {
@@ -237,19 +236,12 @@ namespace Sitecore.ContentSearch
 {
     public static class ContentSearchManager
     {
-        public static IEnumerable<SearchIndex> Indexes { get; } = new[] { new SearchIndex("sitecore_master_index") };
+        public static IEnumerable<SearchIndex> Indexes { get; } = new[] { new SearchIndex() };
     }
 
     /// <summary>An in-memory index that records the items it was asked to update.</summary>
     public class SearchIndex
     {
-        internal SearchIndex(string name)
-        {
-            Name = name;
-        }
-
-        public string Name { get; }
-
         public ConcurrentQueue<SitecoreItemUniqueId> Updated { get; } = new ConcurrentQueue<SitecoreItemUniqueId>();
     }
 

@@ -15,17 +15,14 @@ namespace Sitecore.Data.Templates
     {
         private readonly IList<TemplateField> _fields;
 
-        internal Template(ID id, string name, IList<TemplateField> fields, ID? standardValueHolderId)
+        internal Template(ID id, IList<TemplateField> fields, ID? standardValueHolderId)
         {
             ID = id;
-            Name = name;
             _fields = fields;
             StandardValueHolderId = standardValueHolderId;
         }
 
         public ID ID { get; }
-
-        public string Name { get; }
 
         public ID? StandardValueHolderId { get; }
 
@@ -33,7 +30,7 @@ namespace Sitecore.Data.Templates
 
         public TemplateField[] GetFields() => _fields.ToArray();
 
-        public TemplateChangeList GetTemplateChangeList(Template target) => new TemplateChangeList(this, target);
+        public TemplateChangeList GetTemplateChangeList(Template target) => new TemplateChangeList(target);
     }
 
     public class TemplateField
@@ -60,13 +57,10 @@ namespace Sitecore.Data.Templates
 
     public class TemplateChangeList
     {
-        internal TemplateChangeList(Template source, Template target)
+        internal TemplateChangeList(Template target)
         {
-            Source = source;
             Target = target;
         }
-
-        public Template Source { get; }
 
         public Template Target { get; }
     }
