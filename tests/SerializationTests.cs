@@ -68,25 +68,26 @@ namespace Tests
         [Fact]
         public void CommandsCreateUpdateRenameMoveAndRecycleAnItemThenUpdateLinksAndIndex()
         {
+            const string id = "0000aaaa-0000-0000-0000-000000000009"; // used by no other test: the index keeps what earlier tests' jobs sent
             var title = FieldId("Title");
-            Assert.Empty(CreateCopy()["data"]["executeSerializationCommands"]);
-            Assert.Equal(Serialize(HomePath)["sharedFields"].ToString(), Serialize(CopyId)["sharedFields"].ToString());
+            Assert.Empty(CreateCopy(id)["data"]["executeSerializationCommands"]);
+            Assert.Equal(Serialize(HomePath)["sharedFields"].ToString(), Serialize(id)["sharedFields"].ToString());
 
             var results = Commands(null,
-                Command("Update", CopyId, ContentId, new[] { new { command = "FieldUpdate", data = new { fieldId = title, language = "da", version = 1, value = "Hjem" } } }),
-                Command("Rename", CopyId, ContentId, "Hjem"),
-                Command("Move", CopyId, ContentId, HomeId));
+                Command("Update", id, ContentId, new[] { new { command = "FieldUpdate", data = new { fieldId = title, language = "da", version = 1, value = "Hjem" } } }),
+                Command("Rename", id, ContentId, "Hjem"),
+                Command("Move", id, ContentId, HomeId));
 
             Assert.Empty(results["data"]["executeSerializationCommands"]);
             Assert.Equal("Hjem", (string)Data("{ item(path: \"/sitecore/content/Home/Hjem\", language: \"da\") { isFallback field(name: \"Title\") { value } } }")["item"]["field"]["value"]);
-            Assert.Equal(new[] { "en#1", "da#1" }, Serialize(CopyId)["versions"].Select(v => $"{v["language"]}#{v["versionNumber"]}"));
+            Assert.Equal(new[] { "en#1", "da#1" }, Serialize(id)["versions"].Select(v => $"{v["language"]}#{v["versionNumber"]}"));
 
-            Commands(null, Command("Remove", CopyId, HomeId, ""));
-            Assert.Empty(Data("{ serialize(path: \"" + CopyId + "\") { id } }")["serialize"]);
-            var uri = new ItemUri(new ID(new Guid(CopyId)), Sitecore.Configuration.Factory.GetDatabase("master")).ToString();
+            Commands(null, Command("Remove", id, HomeId, ""));
+            Assert.Empty(Data("{ serialize(path: \"" + id + "\") { id } }")["serialize"]);
+            var uri = new ItemUri(new ID(new Guid(id)), Sitecore.Configuration.Factory.GetDatabase("master")).ToString();
             WaitFor(() => ContentSearchManager.Indexes.Single().Updated.Count(u => u.Value == uri) == 5);
             var about = new ID(new Guid((string)Serialize(HomePath + "/About")["id"]));
-            WaitFor(() => Globals.LinkDatabase.References.TryGetValue(new ID(new Guid(CopyId)), out var targets) && targets.Contains(about));
+            WaitFor(() => Globals.LinkDatabase.References.TryGetValue(new ID(new Guid(id)), out var targets) && targets.Contains(about));
         }
 
         [Theory]
