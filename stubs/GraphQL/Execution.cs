@@ -123,7 +123,7 @@ namespace GraphQL.Types
                     ?? throw new ExecutionError($"Cannot query field '{name}' on type '{parent.Name}'.");
                 var context = new ResolveFieldContext { Source = source, Arguments = Arguments(definition, field), Errors = Errors };
                 var result = definition.Resolver != null ? definition.Resolver.Resolve(context) : ReadProperty(source, name);
-                value = Complete(definition.ResolvedType ?? Schema.Instance(definition.Type), result, field, path);
+                value = Complete(Schema.Instance(definition.Type), result, field, path);
             }
             catch (Exception e)
             {
@@ -236,7 +236,7 @@ namespace GraphQL.Types
         private GraphType FieldTypeOf(GraphType type, string name)
         {
             var field = type.Fields.FirstOrDefault(f => f.Name == name) ?? throw new ExecutionError($"Unknown field '{name}' on input type '{type.Name}'.");
-            return field.ResolvedType ?? Schema.Instance(field.Type);
+            return Schema.Instance(field.Type);
         }
 
         // Output completion: lists, non-null, scalars, enums and objects (whose selection runs against the value).

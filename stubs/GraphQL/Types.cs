@@ -224,8 +224,6 @@ namespace GraphQL.Types
 
         public Type Type { get; set; }
 
-        public GraphType ResolvedType { get; set; }
-
         public QueryArguments Arguments { get; set; }
 
         public IFieldResolver Resolver { get; set; }

@@ -253,8 +253,6 @@ namespace Sitecore.ContentSearch
         }
 
         public string Value { get; }
-
-        public override string ToString() => Value;
     }
 }
 
