@@ -90,6 +90,25 @@ namespace Tests
             WaitFor(() => Globals.LinkDatabase.References.TryGetValue(new ID(new Guid(id)), out var targets) && targets.Contains(about));
         }
 
+        [Fact]
+        public void ChangingTheTemplateOfAnItemWhoseTemplateWasRemovedSucceeds()
+        {
+            const string templateId = "0000aaaa-0000-0000-0000-00000000000a", itemId = "0000aaaa-0000-0000-0000-00000000000b";
+            var templatesId = (string)Serialize("/sitecore/templates")["id"];
+            var sampleId = (string)Serialize(HomePath)["templateId"];
+            object Item(string id, string parent, object template, string path) =>
+                new { id, parentId = parent, templateId = template, path, name = path.Split('/').Last(), sharedFields = new object[0], unversionedFields = new object[0], versions = new object[0] };
+            Commands(null,
+                Command("Create", templateId, templatesId, Item(templateId, templatesId, TemplateIDs.Template.Guid, "/sitecore/templates/Gone")),
+                Command("Create", itemId, ContentId, Item(itemId, ContentId, templateId, "/sitecore/content/Orphan")),
+                Command("Remove", templateId, templatesId, ""));
+
+            var result = Commands(null, Command("Update", itemId, ContentId, new[] { new { command = "ChangeTemplate", data = sampleId } }));
+
+            Assert.Empty(result["data"]["executeSerializationCommands"]);
+            Assert.Equal(sampleId, (string)Serialize(itemId)["templateId"]);
+        }
+
         [Theory]
         [InlineData("empty item ID", "ItemId was not a valid GUID.")]
         [InlineData("empty database", "Database was null or empty")]

@@ -103,7 +103,10 @@ namespace Sitecore.Services.GraphQL.Publishing.GraphQL.Mutations
                     continue;
                 }
 
-                resultLanguageList.Add(language);
+                if (!string.IsNullOrEmpty(languageString))
+                {
+                    resultLanguageList.Add(language);
+                }
             }
 
             resultLanguages = resultLanguageList.ToArray();

@@ -98,6 +98,10 @@ namespace Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommand
 				{
 					updateContext.CompleteEditingTargetItem();
 				}
+				else
+				{
+					updateContext.CancelEditingTargetItem();
+				}
 
 				result = result.Chain(updateResult);
 			}

@@ -94,7 +94,7 @@ namespace Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommand
 
             context.ReloadTargetItem();
 
-            return OperationResult.FromTraceSuccess(SerializationEventIds.ChangedTemplate, $"> [T] Template changed from {oldTemplate.Name} ({oldTemplate.ID}) to {newTemplate.Name} ({newTemplate.ID})");
+            return OperationResult.FromTraceSuccess(SerializationEventIds.ChangedTemplate, $"> [T] Template changed from {oldTemplate?.Name} ({oldTemplate?.ID}) to {newTemplate.Name} ({newTemplate.ID})");
         }
     }
 }
