@@ -34,8 +34,8 @@ namespace Sitecore.Services.GraphQL.Serialization.GraphTypes
 
         private IEnumerable<HistoryEntry> ResolveEntries(ResolveFieldContext<object> context)
         {
-            var date = context.GetArgument<string>("timestamp");
-            if (!long.TryParse(date, out var ticks))
+            var timestamp = context.GetArgument<string>("timestamp");
+            if (!long.TryParse(timestamp, out var ticks))
             {
                 context.Errors.Add(new ExecutionError("Timestamp was not parseable to ticks."));
             }
@@ -51,18 +51,17 @@ namespace Sitecore.Services.GraphQL.Serialization.GraphTypes
                     foreach (var database in Databases.Value)
                     {
                         var historyEntryCollection = database.Engines.HistoryEngine.GetHistory(timestampDate, DateTime.UtcNow);
-                        foreach (var x in from e in historyEntryCollection
-                                          orderby e.Created descending
-                                          group e by e.ItemId into g
-                                          let l = g.OrderByDescending((e) => e.Created).ToList()
-                                          select l)
+                        foreach (var itemEntries in from e in historyEntryCollection
+                                                  orderby e.Created descending
+                                                  group e by e.ItemId into g
+                                                  select g.OrderByDescending((e) => e.Created).ToList())
                         {
                             // Find out what the last event was
                             HistoryEntry create = null;
                             HistoryEntry move = null;
                             HistoryEntry rename = null;
                             HistoryEntry remove = null;
-                            foreach (var entry in x)
+                            foreach (var entry in itemEntries)
                             {
                                 switch (entry.Action)
                                 {

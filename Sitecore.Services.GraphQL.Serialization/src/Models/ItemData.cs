@@ -127,9 +127,7 @@ namespace Sitecore.Services.GraphQL.Serialization.Models
                 if (_versions == null)
                 {
                     var versions = new List<IItemVersion>();
-                    Item[] itVersions = GetVersions();
-
-                    foreach (Item version in itVersions)
+                    foreach (Item version in GetVersions())
                     {
                         versions.Add(new ItemVersionValue(version, _fieldReader));
                     }

@@ -46,11 +46,11 @@ namespace Sitecore.Services.GraphQL.Publishing.GraphQL.GraphTypes
     {
         public PublishingStateGraphType()
         {
-            var info = typeof(PublishingState);
-            Name = info.Name;
-            foreach (var val in Enum.GetValues(info))
+            var enumType = typeof(PublishingState);
+            Name = enumType.Name;
+            foreach (var value in Enum.GetValues(enumType))
             {
-                AddValue(val.ToString(), $"Code: {(int)val}", (int)val);
+                AddValue(value.ToString(), $"Code: {(int)value}", (int)value);
             }
         }
     }

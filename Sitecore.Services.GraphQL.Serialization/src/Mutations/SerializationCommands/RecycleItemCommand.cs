@@ -76,19 +76,19 @@ namespace Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommand
             return result.Chain(OperationResult.FromVerboseSuccess(SerializationEventIds.Recycled, result.Name));
         }
 
-        private void RecycleItem(Item item, Database databaseRef)
+        private void RecycleItem(Item item, Database database)
         {
             // This is a move to the recycle bin.
             item.Recycle();
 
             // Also clear item cache in case this was cached from previous operations
-            databaseRef.Caches.ItemCache.RemoveItem(item.ID);
+            database.Caches.ItemCache.RemoveItem(item.ID);
             // Don't use ClearCache(...) here: Item is invalid post-recycle, so it will break.
-            databaseRef.Caches.DataCache.RemoveItemInformation(item.ID);
+            database.Caches.DataCache.RemoveItemInformation(item.ID);
 
-            if (databaseRef.Engines.TemplateEngine.IsTemplatePart(item))
+            if (database.Engines.TemplateEngine.IsTemplatePart(item))
             {
-                databaseRef.Engines.TemplateEngine.Reset();
+                database.Engines.TemplateEngine.Reset();
             }
         }
     }

@@ -142,17 +142,17 @@ namespace Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommand
 
         private void ResetTemplateEngineIfItemIsTemplate(Data.Items.Item target)
         {
-            var templateEngineRef = target.Database.Engines.TemplateEngine;
+            var templateEngine = target.Database.Engines.TemplateEngine;
 
             // We need to reset the template engine if the changed item is a template so that we get the latest
-            if (!templateEngineRef.IsTemplatePart(target))
+            if (!templateEngine.IsTemplatePart(target))
             {
                 return;
             }
 
             // Template engine caches template data. We'll
             // reset the engine here to clear the old one
-            templateEngineRef.Reset();
+            templateEngine.Reset();
         }
     }
 }

@@ -65,14 +65,14 @@ namespace Sitecore.Services.GraphQL.Serialization.Mutations.SerializationCommand
 
         protected override OperationResult Execute(UpdateItemCommandData commandData, UpdateItemCommandContext context, UpdateFieldItemCommandData dataModel)
         {
-            var resolvedVersion = ItemVersionResolver.ResolveTargetVersion(context.TargetItem, dataModel.Language, dataModel.Version, out var shouldCreateAMinorVersionOfTheSelectedTargetVersion);
+            var resolvedVersion = ItemVersionResolver.ResolveTargetVersion(context.TargetItem, dataModel.Language, dataModel.Version, out var addedNewVersion);
             if (resolvedVersion.Uri != context.TargetItem.Uri)
             {
                 context.UpdateTargetItem(resolvedVersion);
             }
 
             var result = new OperationResult(true);
-            if (shouldCreateAMinorVersionOfTheSelectedTargetVersion)
+            if (addedNewVersion)
             {
                 result.Chain(OperationResult.FromTraceSuccess(SerializationEventIds.AddedVersion, $"[A] {resolvedVersion.Language}#{resolvedVersion.Version.Number}"));
             }
