@@ -52,9 +52,9 @@ namespace Sitecore.Services.GraphQL.Serialization.GraphTypes
                     {
                         var historyEntryCollection = database.Engines.HistoryEngine.GetHistory(timestampDate, DateTime.UtcNow);
                         foreach (var itemEntries in from e in historyEntryCollection
-                                                  orderby e.Created descending
-                                                  group e by e.ItemId into g
-                                                  select g.OrderByDescending((e) => e.Created).ToList())
+                                                    orderby e.Created descending
+                                                    group e by e.ItemId into g
+                                                    select g.OrderByDescending((e) => e.Created).ToList())
                         {
                             // Find out what the last event was
                             HistoryEntry create = null;
